@@ -180,7 +180,10 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                     return false;
                 }
 
-                _CadDirect.ReadFile(_CadFileName);
+                if (!_CadDirect.ReadFile(_CadFileName))
+                {
+                    return false;
+                }
                 _featureCollections = GetGisFeatures();
 
                 return true;
