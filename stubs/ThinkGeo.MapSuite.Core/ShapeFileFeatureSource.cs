@@ -42,7 +42,10 @@ namespace ThinkGeo.MapSuite.Core
 
         public void Open()
         {
-            using (var reader = Shapefile.OpenRead(_shapePathFileName, new ShapefileReaderOptions { Encoding = Encoding }))
+            // A ring that crosses itself, as a hatch's pairs of pattern-line ends do, is read back
+            // as it was written, not refused.
+            var options = new ShapefileReaderOptions { Encoding = Encoding, GeometryBuilderMode = GeometryBuilderMode.IgnoreInvalidShapes };
+            using (var reader = Shapefile.OpenRead(_shapePathFileName, options))
             {
                 _shapeType = reader.ShapeType;
                 _columns = new List<DbfColumn>();

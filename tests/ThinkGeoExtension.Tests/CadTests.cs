@@ -252,6 +252,17 @@ namespace ThinkGeoExtension.Tests
         }
 
         [Fact]
+        public void CadRepository_HatchWrittenToAShapefile_ReadsBackAsItsOneRing()
+        {
+            var shapefiles = new ShapefileRepository(TestFiles.NewFolder());
+
+            shapefiles.Add(new CadRepository(TestFiles.WriteDxf(Drawing)).Get("ROADS_Hatch").Value);
+
+            var hatch = Assert.Single(shapefiles.Get("ROADS_Hatch.shp").Value.Features);
+            Assert.Equal(11, Assert.Single(((Polygon)hatch.Geometry).Coordinates).Count);
+        }
+
+        [Fact]
         public void CadRepository_DrawingThatCannotBeRead_GivesNullAndErrorMessage()
         {
             var missing = new CadRepository(Path.Combine(TestFiles.NewFolder(), "missing.dxf"));
