@@ -142,17 +142,30 @@ namespace Teigha.TD
     /// </summary>
     public class OdDbPolyline : OdDbEntity
     {
+        private List<int> _vertices;
+        private double _elevation;
+
         public uint numVerts()
         {
-            return (uint)Groups.Count(group => group.Code == 10);
+            return (uint)Vertices().Count;
         }
 
         public void getPointAt(uint index, OdGePoint3d point)
         {
-            int at = Enumerable.Range(0, Groups.Count).Where(i => Groups[i].Code == 10).ElementAt((int)index);
+            int at = Vertices()[(int)index];
             point.x = ToDouble(Groups[at].Value);
             point.y = ToDouble(Groups[at + 1].Value);
-            point.z = Number(38);
+            point.z = _elevation;
+        }
+
+        private List<int> Vertices()
+        {
+            if (_vertices == null)
+            {
+                _elevation = Number(38);
+                _vertices = Enumerable.Range(0, Groups.Count).Where(i => Groups[i].Code == 10).ToList();
+            }
+            return _vertices;
         }
     }
 
