@@ -120,6 +120,7 @@ namespace Teigha.TD
                 : Encoding.UTF8;
             string text = Regex.Replace(encoding.GetString(bytes), @"\\U\+([0-9A-Fa-f]{4})",
                 match => ((char)Convert.ToInt32(match.Groups[1].Value, 16)).ToString());
+            _layerTable.Database = _blockTable.Database = this;
             Read(Records(text));
         }
 
@@ -245,10 +246,18 @@ namespace Teigha.TD
 
             // Each entity goes to the block table record that owns it (330); one of ENTITIES whose
             // owner is not in the table goes to model space.
+            var blockTableRecords = new Dictionary<ulong, OdDbBlockTableRecord>();
+            foreach (var record in _blockTable.Records.OfType<OdDbBlockTableRecord>().Where(record => record.Handle != 0))
+            {
+                blockTableRecords[record.Handle] = record;
+            }
             foreach (var entity in entities)
             {
-                var blockTableRecord = _blockTable.Records.OfType<OdDbBlockTableRecord>().FirstOrDefault(r => r.Handle == entity.Item2 && r.Handle != 0)
-                    ?? (entity.Item3 ? ModelSpace() : null);
+                OdDbBlockTableRecord blockTableRecord;
+                if (!blockTableRecords.TryGetValue(entity.Item2, out blockTableRecord))
+                {
+                    blockTableRecord = entity.Item3 ? ModelSpace() : null;
+                }
                 if (blockTableRecord != null)
                 {
                     blockTableRecord.Entities.Add(entity.Item1);

@@ -223,6 +223,16 @@ namespace ThinkGeoExtension.Tests
         }
 
         [Fact]
+        public void ReadFile_DrawingWithOnlyAnEntitiesSection_ReadsItsEntities()
+        {
+            var cad = new CadDirect();
+
+            Assert.True(cad.ReadFile(TestFiles.WriteDxf("0 SECTION\n2 ENTITIES\n0 LINE\n8 A\n10 0\n20 0\n11 1\n21 1\n0 ENDSEC\n0 EOF")));
+
+            Assert.Equal("A", Assert.Single(cad.LineList).Layer);
+        }
+
+        [Fact]
         public void ReadFile_MissingOrUnreadableFile_ReturnsFalse()
         {
             var dwg = Path.Combine(TestFiles.NewFolder(), "drawing.dwg");
