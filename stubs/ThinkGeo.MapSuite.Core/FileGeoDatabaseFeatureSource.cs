@@ -19,13 +19,14 @@ namespace ThinkGeo.MapSuite.Core
 
         public FileGeoDatabaseFeatureSource(string pathName, string tableName)
         {
-            _tableFileName = Path.Combine(pathName, tableName + TableExtension);
+            _tableFileName = TableFileName(pathName, tableName);
         }
 
         public static IEnumerable<string> GetTableNames(string pathName)
         {
             return Directory.GetFiles(pathName, "*" + TableExtension)
-                .Select(fileName => Path.GetFileName(fileName).Substring(0, Path.GetFileName(fileName).Length - TableExtension.Length))
+                .Select(Path.GetFileName)
+                .Select(fileName => fileName.Substring(0, fileName.Length - TableExtension.Length))
                 .OrderBy(tableName => tableName, System.StringComparer.Ordinal)
                 .ToList();
         }
@@ -42,7 +43,7 @@ namespace ThinkGeo.MapSuite.Core
                 ShapeType = shapeType.ToString(),
                 Columns = columns.Select(column => new Column { Name = column.ColumnName, Type = column.TypeName, MaxLength = column.MaxLength }).ToList()
             };
-            File.WriteAllText(Path.Combine(pathName, tableName + TableExtension), JsonSerializer.Serialize(table));
+            File.WriteAllText(TableFileName(pathName, tableName), JsonSerializer.Serialize(table));
         }
 
         public void Open()
@@ -81,6 +82,11 @@ namespace ThinkGeo.MapSuite.Core
         {
             _table.Rows.AddRange(addedFeatures.Select(feature => new Row { Wkb = feature.GetWellKnownBinary(), Values = new Dictionary<string, string>(feature.ColumnValues) }));
             File.WriteAllText(_tableFileName, JsonSerializer.Serialize(_table));
+        }
+
+        private static string TableFileName(string pathName, string tableName)
+        {
+            return Path.Combine(pathName, tableName + TableExtension);
         }
 
         private class Table
