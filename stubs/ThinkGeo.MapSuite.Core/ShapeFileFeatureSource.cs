@@ -190,7 +190,7 @@ namespace ThinkGeo.MapSuite.Core
                 case DbfColumnType.Character:
                     return new DbfCharacterField(column.ColumnName, column.Length == 0 ? 254 : column.Length);
                 case DbfColumnType.Number:
-                    return new DbfNumericDoubleField(column.ColumnName, column.Length == 0 ? 18 : column.Length, column.DecimalLength);
+                    return new NumericField(column.ColumnName, column.Length == 0 ? 18 : column.Length, column.DecimalLength);
                 case DbfColumnType.Float:
                     return new DbfFloatField(column.ColumnName, column.Length == 0 ? 18 : column.Length, column.DecimalLength);
                 case DbfColumnType.Logical:
@@ -199,6 +199,31 @@ namespace ThinkGeo.MapSuite.Core
                     return new DbfDateField(column.ColumnName);
                 default:
                     throw new NotSupportedException("dBase column type " + column.ColumnType + " is not supported.");
+            }
+        }
+
+        /// <summary>
+        /// A number whose fixed-notation form is wider than the field is written in its shortest
+        /// form ("-1E+20") when that fits.
+        /// </summary>
+        private class NumericField : DbfNumericDoubleField
+        {
+            public NumericField(string name, int length, int decimalCount)
+                : base(name, length, decimalCount)
+            {
+            }
+
+            protected override string NumberToString(double number)
+            {
+                var shortest = number.ToString(CultureInfo.InvariantCulture);
+                try
+                {
+                    return base.NumberToString(number);
+                }
+                catch (ArgumentException) when (shortest.Length <= Length)
+                {
+                    return shortest;
+                }
             }
         }
 

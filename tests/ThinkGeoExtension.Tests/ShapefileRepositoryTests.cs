@@ -123,10 +123,15 @@ namespace ThinkGeoExtension.Tests
             var roads = TestFiles.Roads("roads.shp");
             roads.Features[0].AttributeValues["NAME"] = null;
             roads.Features[0].AttributeValues["ID"] = DBNull.Value;
+            roads.Attributes.Add(new LANNOLOR.Services.GIS.Attribute("WIDTH", typeof(double), 0));
+            roads.Features[0].AttributeValues.Add("WIDTH", null);
+            roads.Features[1].AttributeValues.Add("WIDTH", 2.5);
 
             repository.Add(roads);
 
-            Assert.Equal(new object[] { "", "0" }, repository.Get("roads.shp").Value.Features[0].AttributeValues.Values);
+            var features = repository.Get("roads.shp").Value.Features;
+            Assert.Equal(new object[] { "", "0", "-1E+20" }, features[0].AttributeValues.Values);
+            Assert.Equal("2.5", features[1].AttributeValues["WIDTH"]);
         }
 
         [Fact]
