@@ -215,13 +215,17 @@ namespace ThinkGeo.MapSuite.Core
 
             protected override string NumberToString(double number)
             {
-                var shortest = number.ToString(CultureInfo.InvariantCulture);
                 try
                 {
                     return base.NumberToString(number);
                 }
-                catch (ArgumentException) when (shortest.Length <= Length)
+                catch (ArgumentException)
                 {
+                    var shortest = number.ToString(CultureInfo.InvariantCulture);
+                    if (shortest.Length > Length)
+                    {
+                        throw;
+                    }
                     return shortest;
                 }
             }
