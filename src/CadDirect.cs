@@ -108,19 +108,20 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 				Teigha.TD.OdDbSymbolTableIterator blockTableIter = blockTable.newIterator();
 				blockTableIter.start();
 
-				// Every block table record is walked, not just model space. Entities inside block
-				// definitions are collected as well, using the coordinates stored in the
-				// definition.
+				// Every block table record is walked, but only the entities of model space are
+				// collected. Block definitions and paper space layouts hold theirs in their own
+				// coordinates.
 				while (!blockTableIter.done())
 				{
 					Teigha.TD.OdDbBlockTableRecord blockTableRecord = blockTableIter.getRecordId().openObject() as Teigha.TD.OdDbBlockTableRecord;
+					bool isModelSpace = string.Equals(blockTableRecord.getName(), "*Model_Space", StringComparison.OrdinalIgnoreCase);
 					Teigha.TD.OdDbObjectId odDbObjectId = blockTableRecord.objectId();
 					this.Log("Block name:" + blockTableRecord.getName() + " Id: " + odDbObjectId.getHandle().ToString());
 					Teigha.TD.OdDbObjectId o3 = blockTableRecord.getFieldDictionary();
 					DumpFieldDictionary(o3);
 					Teigha.TD.OdDbObjectIterator blockTableRecordIterator = blockTableRecord.newIterator();
 					blockTableRecordIterator.start();
-					while (!blockTableRecordIterator.done())
+					while (isModelSpace && !blockTableRecordIterator.done())
 					{
 						// This check only feeds the log. The entity is parsed below either way.
 						if (blockTableRecord.hasAttributeDefinitions())
@@ -296,26 +297,23 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 				// polygoncount is shared with solids, so hatch and solid log numbers interleave.
 				string info = "Hatch Polygon " + (++this.polygoncount).ToString() + ": lineCount=" + teigaHatch.numHatchLines().ToString();
 				this.Log(info);
-				// Hatches with no computed hatch lines are skipped completely and add nothing to
-				// PolygonList.
-				if (teigaHatch.numHatchLines() > 0)
+				// Hatches with no boundary loop are skipped completely and add nothing to
+				// PolygonList. Solid and pattern fills are read alike.
+				if (teigaHatch.numLoops() > 0)
 				{
 					CadPolygon cadPolygon = new CadPolygon();
 					cadPolygon.Handle = entity.objectId().getHandle().ToUInt64();
 					cadPolygon.Layer = entity.layer();
 					cadPolygon.EntityType = "Hatch";
-					// Each hatch line adds its start and end point in turn, so the coordinates are
-					// pairs of segments rather than one closed ring. For example, 3 hatch lines
-					// give 6 entries in XList and 6 in YList.
-					for (int i = 0; i < teigaHatch.numHatchLines(); i++)
+					// The first boundary loop gives the ring, one vertex in turn. For example, a
+					// square loop gives 4 entries in XList and 4 in YList.
+					Teigha.Core.OdGePoint2dArray vertices = new Teigha.Core.OdGePoint2dArray();
+					Teigha.Core.OdGeDoubleArray bulges = new Teigha.Core.OdGeDoubleArray();
+					teigaHatch.getLoopAt(0, vertices, bulges);
+					for (int i = 0; i < vertices.Count; i++)
 					{
-						Teigha.Core.OdGePoint2d startPoint = new Teigha.Core.OdGePoint2d();
-						Teigha.Core.OdGePoint2d endPoint = new Teigha.Core.OdGePoint2d();
-						teigaHatch.getHatchLineDataAt(i, startPoint, endPoint);
-						cadPolygon.XList.Add(startPoint.x);
-						cadPolygon.XList.Add(endPoint.x);
-						cadPolygon.YList.Add(startPoint.y);
-						cadPolygon.YList.Add(endPoint.y);
+						cadPolygon.XList.Add(vertices[i].x);
+						cadPolygon.YList.Add(vertices[i].y);
 					}
 
 					cadPolygon.ExtensionDictionary = this.DumpEntityExtensionDictionary(entity);
@@ -418,9 +416,9 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 				Teigha.TD.OdDbXrecord rec = iter.getObject() as Teigha.TD.OdDbXrecord;
 				if (rec != null)
 				{
-					this.Log("Entity Type " + entity.GetType().ToStandardString() + " contains extensionDictionary Xrecord:" + iter.name() + " rbChain=" + rec.rbChain().getString());
+					this.Log("Entity Type " + entity.GetType().ToStandardString() + " contains extensionDictionary Xrecord:" + iter.name() + " rbChain=" + rec.rbChain()?.getString());
 					var hasValue = false;
-					string recordname = "<ExtensionDictionary RecordName='" + iter.name() + "'>";
+					string recordname = "<ExtensionDictionary RecordName='" + System.Security.SecurityElement.Escape(iter.name()) + "'>";
 					// An empty or null entry name is written as RecordName=''.
 					if (string.IsNullOrEmpty(iter.name()))
 					{
@@ -440,8 +438,8 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 							// with no content.
 							if (!string.IsNullOrEmpty(buf))
 							{
-								// Values are inserted as they are, without any XML escaping.
-								var dictionary = "<R>" + buf + "</R>";
+								// Values are XML-escaped, so the fragment stays well formed.
+								var dictionary = "<R>" + System.Security.SecurityElement.Escape(buf) + "</R>";
 								recordname += dictionary;
 								hasValue = true;
 							}
@@ -480,7 +478,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 					if (type == 1000 || type == 1001 || type == 1002)
 					{
 						//Append to end of buffer: 
-						refBufNodeString = refBufNodeString + buf.getString().ToString();
+						refBufNodeString = refBufNodeString + System.Security.SecurityElement.Escape(buf.getString().ToString());
 					}
 					if (type == 1040)
 					{
@@ -596,7 +594,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 						{
 							hasAttributes = true;
 
-							string attributeString = "<Attribute>" + value + "</Attribute>";
+							string attributeString = "<Attribute>" + System.Security.SecurityElement.Escape(value) + "</Attribute>";
 							attributesString += attributeString;
 
 						}

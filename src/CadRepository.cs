@@ -10,7 +10,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
     /// <summary>
     /// Exposes each CAD layer and entity kind as one feature collection, keyed
     /// "&lt;layer&gt;_&lt;EntityType&gt;". The file is read lazily on the first Get, GetAll or
-    /// GetIds call and cached from then on.
+    /// GetIds call, again after a failed read, and cached once read.
     /// </summary>
     public class CadRepository : BaseGisRepository<string>
     {
@@ -109,7 +109,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         }
 
         /// <summary>
-        /// Returns null until one of the loading calls has created _CadDirect.
+        /// Returns null until one of the loading calls has read the file.
         /// </summary>
         public IEnumerable<string> GetAllLayers()
         {
@@ -147,8 +147,8 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         }
 
         /// <summary>
-        /// Only the first call reads the file. A failed read still leaves _CadDirect set, so later
-        /// calls return true with an empty list and never retry.
+        /// Reads the file on the first call. A failed read clears _CadDirect, so each later call
+        /// reads it again until one succeeds; from then on it is cached.
         /// </summary>
         private bool fillData()
         {
@@ -158,12 +158,16 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             {
                 _CadDirect = new CadDirect();
                 _featureCollections = new List<FeatureCollection<string>>();
-                // readFile writes its own ErrorMessage first, which this generic message then
-                // overwrites.
+                ErrorMessage = string.Empty;
+                // The generic message is used only when readFile gives no reason of its own.
                 succeed = readFile();
                 if (!succeed)
                 {
-                    ErrorMessage = "Error: cannot read file.";
+                    _CadDirect = null;
+                    if (string.IsNullOrEmpty(ErrorMessage))
+                    {
+                        ErrorMessage = "Error: cannot read file.";
+                    }
                 }
             }
 

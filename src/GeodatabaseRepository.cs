@@ -64,6 +64,9 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                 case "SMALLINTEGER":
                     return typeof(short);
 
+                case "INTEGER":
+                    return typeof(int);
+
                 case "BIGINTEGER":
                     return typeof(long);
 
@@ -318,11 +321,12 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                         {
                             // Only null or DBNull values need a type lookup. Such a value whose
                             // key is not among the collection's attributes throws
-                            // KeyNotFoundException.
+                            // KeyNotFoundException. A bool is written as 1 or 0 for its
+                            // SMALLINTEGER column.
                             var propValue = feaProp.Value == null || feaProp.Value == DBNull.Value
-                                ? _GetDefaultAttributeValue(featureColumnNameTypeMapping[feaProp.Key]).ToString()
-                                : feaProp.Value.ToString();
-                            netTopoFeature.ColumnValues.Add(feaProp.Key, propValue);
+                                ? _GetDefaultAttributeValue(featureColumnNameTypeMapping[feaProp.Key])
+                                : feaProp.Value;
+                            netTopoFeature.ColumnValues.Add(feaProp.Key, (propValue is bool ? Convert.ToInt16(propValue) : propValue).ToString());
                         }
                         netTopologyFeatures.Add(netTopoFeature);
                     });
@@ -363,10 +367,27 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
         public void Update(GeodatabaseEntity entity)
         {
-            // The old geodatabase is deleted before the new one is written. If Add fails or
-            // returns early on an invalid path, the old data is already gone.
-            Remove(entity.Id);
-            Add(entity);
+            // The old geodatabase is moved aside before the new one is written, put back if Add
+            // throws and removed once Add returns.
+            var oldGdbFilePath = Path.TrimEndingDirectorySeparator(entity.Id) + ".old";
+            if (Directory.Exists(entity.Id))
+            {
+                Directory.Move(entity.Id, oldGdbFilePath);
+            }
+            try
+            {
+                Add(entity);
+            }
+            catch (Exception)
+            {
+                Remove(entity.Id);
+                if (Directory.Exists(oldGdbFilePath))
+                {
+                    Directory.Move(oldGdbFilePath, entity.Id);
+                }
+                throw;
+            }
+            Remove(oldGdbFilePath);
         }
     }
 }

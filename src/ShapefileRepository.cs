@@ -18,7 +18,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
         private const int DOUBLE_LENGTH = 18;
         private const int DOUBLE_DECIMALS = 8;
-        private const int INT_LENGTH = 10;
+        private const int INT_LENGTH = 11;
         private const int LONG_LENGTH = 18;
         private const int INT_DECIMALS = 0;
         private const int STRING_LENGTH = 254;
@@ -272,7 +272,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
         private DbfColumnType DbfTypeByType(Type type, out int length, out int decimalLength)
         {
-            // Defaults apply to string, bool and memo columns, which get length 0 here.
+            // Defaults apply to string and memo columns, which get length 0 here.
             decimalLength = INT_DECIMALS;
             length = 0;
             if (type == typeof (DateTime))
@@ -292,18 +292,19 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             }
             if (type == typeof (bool))
             {
+                length = BOOL_LENGTH;
                 return (DbfColumnType.Logical);
             }
             if (type == typeof (DBNull))
             {
                 return (DbfColumnType.Memo);
             }
-            // All integer widths share a length of 10 digits, so long values beyond that range do
-            // not fit.
+            // Long integers get 18 digits. The other widths get 11 characters, room for
+            // Int32.MinValue, the null sentinel.
             if ((type == typeof (int)) || (type == typeof (long)) || (type == typeof (short)) || (type == typeof (byte))
                 || (type == typeof (uint)) || (type == typeof (ulong)) || (type == typeof (ushort)))
             {
-                length = INT_LENGTH;
+                length = (type == typeof (long)) || (type == typeof (ulong)) ? LONG_LENGTH : INT_LENGTH;
                 return (DbfColumnType.Number);
             }
             if (type == typeof (double))
@@ -497,8 +498,11 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             {
                 var dbfType = DbfTypeByType(field.DataType, out length, out decimalLength);
                 // The field's declared length wins when larger. Strings get 0 from DbfTypeByType,
-                // so their width comes only from the attribute's Length.
+                // so their width comes from the attribute's Length, or is the widest text field
+                // when that is 0.
                 length = Math.Max(length, field.Length);
+                if (length == 0 && dbfType == DbfColumnType.Character)
+                    length = STRING_LENGTH;
                 shpHeader.Add(new DbfColumn(field.Name, dbfType, length, decimalLength));
             }
             // Create shapefile.
@@ -560,12 +564,25 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         }
 
         /// <summary>
-        /// Not atomic: if Add fails after Remove, the old shapefile is gone.
+        /// The old files are copied aside before Remove, put back if Add throws and deleted once
+        /// it succeeds.
         /// </summary>
         public void Update(FeatureCollection<string> entity)
         {
+            string shapeFile = File.Exists(_path) ? _path : File.Exists(Path.Combine(_path, entity.Id)) ? Path.Combine(_path, entity.Id) : null;
+            var oldFiles = new[] { ".shp", ".shx", ".dbf", ".prj", ".cpg" }.Select(ext => shapeFile == null ? null : Path.ChangeExtension(shapeFile, ext)).Where(File.Exists).ToList();
+            oldFiles.ForEach(file => File.Copy(file, file + ".old", true));
             Remove(entity.Id);
-            Add(entity);
+            try
+            {
+                Add(entity);
+            }
+            catch (Exception)
+            {
+                oldFiles.ForEach(file => File.Move(file + ".old", file, true));
+                throw;
+            }
+            oldFiles.ForEach(file => File.Delete(file + ".old"));
         }
 
         #endregion IUpdatableRepository<FeatureCollection<string>, string> Members

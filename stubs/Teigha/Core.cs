@@ -48,4 +48,12 @@ namespace Teigha.Core
     public class OdGePoint3dArray : List<OdGePoint3d>
     {
     }
+
+    public class OdGePoint2dArray : List<OdGePoint2d>
+    {
+    }
+
+    public class OdGeDoubleArray : List<double>
+    {
+    }
 }

@@ -258,7 +258,7 @@ namespace Teigha.TD
             {
                 start++;
             }
-            return OdResBuf.Chain(Groups.GetRange(start, Groups.Count - start)) ?? new OdResBuf(0, string.Empty);
+            return OdResBuf.Chain(Groups.GetRange(start, Groups.Count - start));
         }
 
         public OdDbXrecordIterator newIterator()

@@ -1,7 +1,9 @@
-// Stand-in for the Teigha CAD SDK: a hatch and the lines of its pattern, computed here as the SDK
-// computes them: each pattern definition line (53 angle, 43/44 base point, 45/46 offset) repeated
-// at its offset and clipped to the boundary paths by the even-odd rule. Dashes are drawn as whole
-// lines, and arcs and ellipses as chords of at most 10 degrees. A solid fill has no lines.
+// Stand-in for the Teigha CAD SDK: a hatch, its boundary loops and the lines of its pattern,
+// computed here as the SDK computes them: each pattern definition line (53 angle, 43/44 base
+// point, 45/46 offset) repeated at its offset and clipped to the boundary paths by the even-odd
+// rule. Dashes are drawn as whole lines, and arcs and ellipses as chords of at most 10 degrees. A
+// solid fill has no lines. A loop's vertices are the start points of its edges as drawn here, so a
+// bulge is left out, an arc gives its chords and a spline its control points.
 using System;
 using System.Collections.Generic;
 using Teigha.Core;
@@ -11,6 +13,7 @@ namespace Teigha.TD
     public class OdDbHatch : OdDbEntity
     {
         private List<double[]> _hatchLines;
+        private List<List<double[]>> _loops;
         private int _at;
 
         public int numHatchLines()
@@ -18,13 +21,22 @@ namespace Teigha.TD
             return HatchLines().Count;
         }
 
-        public void getHatchLineDataAt(int index, OdGePoint2d startPoint, OdGePoint2d endPoint)
+        public int numLoops()
         {
-            double[] line = HatchLines()[index];
-            startPoint.x = line[0];
-            startPoint.y = line[1];
-            endPoint.x = line[2];
-            endPoint.y = line[3];
+            HatchLines();
+            return _loops.Count;
+        }
+
+        /// <summary>
+        /// Adds the loop's vertices in order; no bulges are given.
+        /// </summary>
+        public void getLoopAt(int loopIndex, OdGePoint2dArray vertices, OdGeDoubleArray bulges)
+        {
+            HatchLines();
+            foreach (var edge in _loops[loopIndex])
+            {
+                vertices.Add(new OdGePoint2d { x = edge[0], y = edge[1] });
+            }
         }
 
         private List<double[]> HatchLines()
@@ -34,6 +46,7 @@ namespace Teigha.TD
                 return _hatchLines;
             }
             _hatchLines = new List<double[]>();
+            _loops = new List<List<double[]>>();
             _at = Groups.FindIndex(group => group.Code == 91);
             if (_at < 0)
             {
@@ -43,7 +56,10 @@ namespace Teigha.TD
             int paths = (int)Take(91);
             for (int path = 0; path < paths; path++)
             {
-                ReadBoundaryPath(edges);
+                var loop = new List<double[]>();
+                ReadBoundaryPath(loop);
+                _loops.Add(loop);
+                edges.AddRange(loop);
             }
             int definitionLines = (int)Take(78);
             for (int i = 0; i < definitionLines; i++)

@@ -42,8 +42,8 @@ namespace ThinkGeo.MapSuite.Core
 
         public void Open()
         {
-            // A ring that crosses itself, as a hatch's pairs of pattern-line ends do, is read back
-            // as it was written, not refused.
+            // A ring that crosses itself, as a solid's four corners in their stored order do, is
+            // read back as it was written, not refused.
             var options = new ShapefileReaderOptions { Encoding = Encoding, GeometryBuilderMode = GeometryBuilderMode.IgnoreInvalidShapes };
             using (var reader = Shapefile.OpenRead(_shapePathFileName, options))
             {
@@ -180,19 +180,16 @@ namespace ThinkGeo.MapSuite.Core
             }
         }
 
-        /// <summary>
-        /// A column declared with length 0 gets the dBase default width of its type.
-        /// </summary>
         private static DbfField ToField(DbfColumn column)
         {
             switch (column.ColumnType)
             {
                 case DbfColumnType.Character:
-                    return new DbfCharacterField(column.ColumnName, column.Length == 0 ? 254 : column.Length);
+                    return new DbfCharacterField(column.ColumnName, column.Length);
                 case DbfColumnType.Number:
-                    return new NumericField(column.ColumnName, column.Length == 0 ? 18 : column.Length, column.DecimalLength);
+                    return new NumericField(column.ColumnName, column.Length, column.DecimalLength);
                 case DbfColumnType.Float:
-                    return new DbfFloatField(column.ColumnName, column.Length == 0 ? 18 : column.Length, column.DecimalLength);
+                    return new DbfFloatField(column.ColumnName, column.Length, column.DecimalLength);
                 case DbfColumnType.Logical:
                     return new DbfLogicalField(column.ColumnName);
                 case DbfColumnType.Date:

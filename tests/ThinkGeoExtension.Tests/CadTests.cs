@@ -9,9 +9,10 @@ namespace ThinkGeoExtension.Tests
     public class CadTests
     {
         /// <summary>
-        /// Layers 0 and ROADS; in model space a line, a polyline and a hatch of five horizontal
-        /// lines in a 10 x 10 square on ROADS, and on 0 a point with XData and an extension
-        /// dictionary, a text, a solid and an insert of block B1 with an attribute.
+        /// Layers 0 and ROADS; in model space a line with an empty Xrecord, a polyline and a hatch
+        /// of five horizontal lines in a 10 x 10 square on ROADS, and on 0 a point with XData and an
+        /// extension dictionary, a text, a solid and an insert of block B1, which holds a line and
+        /// an attribute definition, with an attribute.
         /// </summary>
         internal const string Drawing = @"
             0 SECTION
@@ -56,6 +57,14 @@ namespace ThinkGeoExtension.Tests
             20 0
             1 default
             2 TAG
+            0 LINE
+            5 24
+            330 20
+            8 ROADS
+            10 0
+            20 0
+            11 1
+            21 1
             0 ENDBLK
             5 23
             0 ENDSEC
@@ -63,6 +72,9 @@ namespace ThinkGeoExtension.Tests
             2 ENTITIES
             0 LINE
             5 30
+            102 {ACAD_XDICTIONARY
+            360 42
+            102 }
             330 1F
             8 ROADS
             10 1
@@ -188,6 +200,16 @@ namespace ThinkGeoExtension.Tests
             1 Smith
             1 AREA
             40 12.5
+            0 DICTIONARY
+            5 42
+            330 30
+            3 EMPTY
+            360 43
+            0 XRECORD
+            5 43
+            330 42
+            100 AcDbXrecord
+            280 1
             0 ENDSEC
             0 EOF";
 
@@ -209,12 +231,11 @@ namespace ThinkGeoExtension.Tests
             Assert.Equal((0x32UL, "0", 3.0, 4.0), (point.Handle, point.Layer, point.X, point.Y));
             Assert.Equal("<XData><BufferList><B>APP</B><B>NAME</B><B>{</B><B>well</B><B>}</B><B>XY</B><B>{</B><B>1.5</B><B>7</B><B>}</B></BufferList></XData>", point.XData);
             Assert.Equal("<ExtensionDictionary RecordName='PROPS'><R>OWNER</R><R>Smith</R><R>AREA</R><R>12.5</R></ExtensionDictionary>", point.ExtensionDictionary);
-            // The attribute definition of block B1 is a text too.
-            Assert.Equal(new[] { "default", "hello" }, cad.TextList.Select(text => text.Text).OrderBy(text => text));
+            // The line and the attribute definition of block B1 are not model space.
+            Assert.Equal("hello", Assert.Single(cad.TextList).Text);
             Assert.Equal(new[] { "Hatch", "Solid" }, cad.PolygonList.Select(polygon => polygon.EntityType).OrderBy(type => type));
             var hatch = cad.PolygonList.Single(polygon => polygon.EntityType == "Hatch");
-            Assert.Equal(new double[] { 0, 10, 0, 10, 0, 10, 0, 10, 0, 10 }, hatch.XList);
-            Assert.Equal(new[] { 0.5, 0.5, 2.5, 2.5, 4.5, 4.5, 6.5, 6.5, 8.5, 8.5 }, hatch.YList);
+            Assert.Equal(new double[] { 0, 10, 10, 0, 0, 0, 10, 10 }, hatch.XList.Concat(hatch.YList));
             var solid = cad.PolygonList.Single(polygon => polygon.EntityType == "Solid");
             Assert.Equal(new double[] { 0, 1, 0, 1, 0, 0, 1, 1 }, solid.XList.Concat(solid.YList));
             var insert = Assert.Single(cad.BlockReferencePointList);
@@ -256,7 +277,7 @@ namespace ThinkGeoExtension.Tests
             Assert.Equal((3.0, 4.0), (((Point)point.Geometry).Coordinates.X, ((Point)point.Geometry).Coordinates.Y));
             Assert.Equal(new object[] { 0x32UL, "0_Point", "well", "1.5", "7", "Smith", "12.5" }, point.AttributeValues.Values);
             var hatch = Assert.Single(repository.GetAll().Single(collection => collection.Id == "ROADS_Hatch").Features);
-            Assert.Equal(10, Assert.Single(((Polygon)hatch.Geometry).Coordinates).Count);
+            Assert.Equal(4, Assert.Single(((Polygon)hatch.Geometry).Coordinates).Count);
             Assert.Equal(2, ((LineString)repository.Get("ROADS_Line", new QueryCondition[0], false).Value.Features[0].Geometry).Coordinates.Count);
             Assert.False(repository.Get("ROADS_Point").HasValue);
         }
@@ -269,21 +290,25 @@ namespace ThinkGeoExtension.Tests
             shapefiles.Add(new CadRepository(TestFiles.WriteDxf(Drawing)).Get("ROADS_Hatch").Value);
 
             var hatch = Assert.Single(shapefiles.Get("ROADS_Hatch.shp").Value.Features);
-            Assert.Equal(11, Assert.Single(((Polygon)hatch.Geometry).Coordinates).Count);
+            Assert.Equal(5, Assert.Single(((Polygon)hatch.Geometry).Coordinates).Count);
         }
 
         [Fact]
-        public void CadRepository_DrawingThatCannotBeRead_GivesNullAndErrorMessage()
+        public void CadRepository_DrawingThatCannotBeRead_GivesNullAndErrorMessageUntilItCanBe()
         {
-            var missing = new CadRepository(Path.Combine(TestFiles.NewFolder(), "missing.dxf"));
+            var missingFile = Path.Combine(TestFiles.NewFolder(), "missing.dxf");
+            var missing = new CadRepository(missingFile);
             var notDxf = Path.Combine(TestFiles.NewFolder(), "drawing.dwg");
             File.WriteAllText(notDxf, "AC1015 not a drawing");
             var unreadable = new CadRepository(notDxf);
 
             Assert.Null(missing.GetAll());
-            Assert.Equal("Error: cannot read file.", missing.ErrorMessage);
+            Assert.Equal("File not exist: " + missingFile, missing.ErrorMessage);
             Assert.Null(unreadable.Get("0_Point"));
             Assert.Equal("Error: cannot read file.", unreadable.ErrorMessage);
+            Assert.Null(unreadable.GetAll());
+            File.Copy(TestFiles.WriteDxf(Drawing), missingFile);
+            Assert.Equal(5, missing.GetAll().Count());
         }
     }
 }

@@ -21,8 +21,10 @@ namespace ThinkGeoExtension.Tests
             entity.TableNames.Add("empty");
             var wells = new FeatureCollection<string>("wells", "wells", null);
             wells.Attributes.Add(new Attribute("DEPTH", typeof(double), 0));
+            wells.Attributes.Add(new Attribute("DRY", typeof(bool), 0));
             var well = new Feature(new Point(new Position(3, 4)));
             well.AttributeValues.Add("DEPTH", 12.5);
+            well.AttributeValues.Add("DRY", true);
             wells.Features.Add(well);
             entity.FeatureCollections.Add(wells);
             entity.TableNames.Add("wells");
@@ -39,12 +41,12 @@ namespace ThinkGeoExtension.Tests
             var drawing = repository.Get(_geodatabase).Value;
             Assert.Equal(new[] { "roads", "wells" }, drawing.TableNames);
             var roads = drawing.FeatureCollections[0];
-            Assert.Equal(new[] { "NAME", "ID" }, roads.Attributes.Select(attribute => attribute.Name));
+            Assert.Equal(new[] { ("NAME", typeof(string)), ("ID", typeof(int)) }, roads.Attributes.Select(attribute => (attribute.Name, attribute.DataType)));
             Assert.Equal(new object[] { "b", "2" }, roads.Features[1].AttributeValues.Values);
             Assert.Equal(new[] { 0.0, 5, 10, 6 }, ((LineString)roads.Features[1].Geometry).Coordinates.SelectMany(position => new[] { position.X, position.Y }));
             var well = Assert.Single(drawing.FeatureCollections[1].Features);
             Assert.Equal(typeof(double), drawing.FeatureCollections[1].Attributes[0].DataType);
-            Assert.Equal((3.0, 4.0, "12.5"), (((Point)well.Geometry).Coordinates.X, ((Point)well.Geometry).Coordinates.Y, well.AttributeValues["DEPTH"]));
+            Assert.Equal((3.0, 4.0, "12.5", "1"), (((Point)well.Geometry).Coordinates.X, ((Point)well.Geometry).Coordinates.Y, well.AttributeValues["DEPTH"], well.AttributeValues["DRY"]));
             Assert.Equal(drawing.TableNames, Assert.Single(repository.GetAll()).TableNames);
         }
 
@@ -57,6 +59,8 @@ namespace ThinkGeoExtension.Tests
             drawing.FeatureCollections[0].Features.RemoveAt(0);
 
             repository.Update(drawing);
+            drawing.FeatureCollections[0].Attributes.Add(new Attribute("PRICE", typeof(decimal), 0));
+            Assert.Throws<Exception>(() => repository.Update(drawing));
 
             Assert.Single(repository.Get(_geodatabase).Value.FeatureCollections[0].Features);
             repository.Remove(_geodatabase);

@@ -77,6 +77,8 @@ namespace ThinkGeoExtension.Tests
             roads.Features.RemoveAt(0);
 
             repository.Update(roads);
+            roads.Attributes.Add(new LANNOLOR.Services.GIS.Attribute("PRICE", typeof(decimal), 0));
+            Assert.Throws<Exception>(() => repository.Update(roads));
 
             Assert.Equal("b", Assert.Single(repository.Get("roads.shp").Value.Features).AttributeValues["NAME"]);
             repository.Remove("roads.shp");
@@ -117,21 +119,28 @@ namespace ThinkGeoExtension.Tests
         }
 
         [Fact]
-        public void Add_WritesANullAsItsTypeSentinel()
+        public void Add_WritesANullAsItsTypeSentinelAndEachValueWhole()
         {
             var repository = new ShapefileRepository(_folder);
             var roads = TestFiles.Roads("roads.shp");
             roads.Features[0].AttributeValues["NAME"] = null;
             roads.Features[0].AttributeValues["ID"] = DBNull.Value;
+            roads.Features[1].AttributeValues["ID"] = 123456789012UL;
             roads.Attributes.Add(new LANNOLOR.Services.GIS.Attribute("WIDTH", typeof(double), 0));
             roads.Features[0].AttributeValues.Add("WIDTH", null);
             roads.Features[1].AttributeValues.Add("WIDTH", 2.5);
+            roads.Attributes.Add(new LANNOLOR.Services.GIS.Attribute("LANES", typeof(int), 0));
+            roads.Features[0].AttributeValues.Add("LANES", null);
+            roads.Features[1].AttributeValues.Add("LANES", 2);
+            roads.Attributes.Add(new LANNOLOR.Services.GIS.Attribute("NOTE", typeof(string), 0));
+            roads.Features[0].AttributeValues.Add("NOTE", "new");
+            roads.Features[1].AttributeValues.Add("NOTE", "old");
 
             repository.Add(roads);
 
             var features = repository.Get("roads.shp").Value.Features;
-            Assert.Equal(new object[] { "", "0", "-1E+20" }, features[0].AttributeValues.Values);
-            Assert.Equal("2.5", features[1].AttributeValues["WIDTH"]);
+            Assert.Equal(new object[] { "", "0", "-1E+20", "-2147483648", "new" }, features[0].AttributeValues.Values);
+            Assert.Equal(new object[] { "b", "123456789012", "2.5", "2", "old" }, features[1].AttributeValues.Values);
         }
 
         [Fact]
