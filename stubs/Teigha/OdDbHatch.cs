@@ -6,6 +6,7 @@
 // bulge is left out, an arc gives its chords and a spline its control points.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Teigha.Core;
 
 namespace Teigha.TD
@@ -23,8 +24,7 @@ namespace Teigha.TD
 
         public int numLoops()
         {
-            HatchLines();
-            return _loops.Count;
+            return Loops().Count;
         }
 
         /// <summary>
@@ -32,11 +32,33 @@ namespace Teigha.TD
         /// </summary>
         public void getLoopAt(int loopIndex, OdGePoint2dArray vertices, OdGeDoubleArray bulges)
         {
-            HatchLines();
-            foreach (var edge in _loops[loopIndex])
+            foreach (var edge in Loops()[loopIndex])
             {
                 vertices.Add(new OdGePoint2d { x = edge[0], y = edge[1] });
             }
+        }
+
+        /// <summary>
+        /// The boundary paths, each as its edges, read once from the first group 91 on. Reading
+        /// them leaves the cursor at the pattern data; with no group 91 it is at the end.
+        /// </summary>
+        private List<List<double[]>> Loops()
+        {
+            if (_loops != null)
+            {
+                return _loops;
+            }
+            _loops = new List<List<double[]>>();
+            int first = Groups.FindIndex(group => group.Code == 91);
+            _at = first < 0 ? Groups.Count : first;
+            int paths = (int)Take(91);
+            for (int path = 0; path < paths; path++)
+            {
+                var loop = new List<double[]>();
+                ReadBoundaryPath(loop);
+                _loops.Add(loop);
+            }
+            return _loops;
         }
 
         private List<double[]> HatchLines()
@@ -46,21 +68,7 @@ namespace Teigha.TD
                 return _hatchLines;
             }
             _hatchLines = new List<double[]>();
-            _loops = new List<List<double[]>>();
-            _at = Groups.FindIndex(group => group.Code == 91);
-            if (_at < 0)
-            {
-                return _hatchLines;
-            }
-            var edges = new List<double[]>();
-            int paths = (int)Take(91);
-            for (int path = 0; path < paths; path++)
-            {
-                var loop = new List<double[]>();
-                ReadBoundaryPath(loop);
-                _loops.Add(loop);
-                edges.AddRange(loop);
-            }
+            var edges = Loops().SelectMany(loop => loop).ToList();
             int definitionLines = (int)Take(78);
             for (int i = 0; i < definitionLines; i++)
             {
