@@ -74,17 +74,15 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 					Teigha.TD.OdDbDictionaryIterator iter = nodDictionary.newIterator();
 					while (!iter.done()) 
 					{
-						String s = "Dictionary: " + iter.name();
+						Log("Dictionary: " + iter.name());
 
-						Log(s);
-
-						Teigha.TD.OdDbObject tmpDbObj = iter.getObject();
+						iter.getObject();
 
 						iter.next();
 					}
 				}
 
-				Teigha.TD.OdDbObject xrefBlock = db.xrefBlockId().openObject();
+				db.xrefBlockId().openObject();
 
 				Teigha.TD.OdDbLayerTable layerTable = db.getLayerTableId().openObject() as Teigha.TD.OdDbLayerTable;
 				Teigha.TD.OdDbSymbolTableIterator layerTableIterator = layerTable.newIterator();
@@ -101,8 +99,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 					this.Log("Layer " + this.LayerList.Count.ToString() + ":" + layerTableRecord.getName());
 					layerTableIterator.step();
 				}
-				Teigha.TD.OdDbObjectId o2 = layerTable.getFieldDictionary();
-				DumpFieldDictionary(o2);
+				DumpFieldDictionary(layerTable.getFieldDictionary());
 				
 				Teigha.TD.OdDbBlockTable blockTable = db.getBlockTableId().openObject() as Teigha.TD.OdDbBlockTable;
 				Teigha.TD.OdDbSymbolTableIterator blockTableIter = blockTable.newIterator();
@@ -117,8 +114,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 					bool isModelSpace = string.Equals(blockTableRecord.getName(), "*Model_Space", StringComparison.OrdinalIgnoreCase);
 					Teigha.TD.OdDbObjectId odDbObjectId = blockTableRecord.objectId();
 					this.Log("Block name:" + blockTableRecord.getName() + " Id: " + odDbObjectId.getHandle().ToString());
-					Teigha.TD.OdDbObjectId o3 = blockTableRecord.getFieldDictionary();
-					DumpFieldDictionary(o3);
+					DumpFieldDictionary(blockTableRecord.getFieldDictionary());
 					Teigha.TD.OdDbObjectIterator blockTableRecordIterator = blockTableRecord.newIterator();
 					blockTableRecordIterator.start();
 					while (isModelSpace && !blockTableRecordIterator.done())
@@ -130,9 +126,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 								attributeDefinition = blockTableRecordIterator.entity() as Teigha.TD.OdDbAttributeDefinition;
 							if (attributeDefinition != null)
 							{
-								string s1 = attributeDefinition.textString();
-								string s2 = attributeDefinition.tag();
-								this.Log("AttributeDefinition: " + s1 + " " + s2);
+								this.Log("AttributeDefinition: " + attributeDefinition.textString() + " " + attributeDefinition.tag());
 							}
 						}
 
@@ -179,23 +173,22 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 				db.endTransaction();
 				return true;
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				string msg = ex3.Message;
-				this.Log(msg);
+				this.Log(ex.Message);
 				return false;
 			}
 		}
 
 		public void ParseEntityText(Teigha.TD.OdDbEntity entity)
 		{
-			Teigha.TD.OdDbText teigaText = entity as Teigha.TD.OdDbText;
-			if (teigaText != null)
+			Teigha.TD.OdDbText teighaText = entity as Teigha.TD.OdDbText;
+			if (teighaText != null)
 			{
 				// Only x and y are kept here and in the other parsers. The z coordinate of every
 				// position is dropped.
-				Teigha.Core.OdGePoint3d point = teigaText.position();
-				this.Log("Text " + (++this.textcount).ToString() + ":" + teigaText.textString() + "|" + point.ToString());
+				Teigha.Core.OdGePoint3d point = teighaText.position();
+				this.Log("Text " + (++this.textcount).ToString() + ":" + teighaText.textString() + "|" + point.ToString());
 
 				CadText obj = new CadText();
 				obj.Handle = entity.objectId().getHandle().ToUInt64();
@@ -203,7 +196,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 				obj.EntityType = "Text";
 				obj.X = point.x;
 				obj.Y = point.y;
-				obj.Text = teigaText.textString();
+				obj.Text = teighaText.textString();
 				this.TextList.Add(obj);
 
 			}
@@ -211,10 +204,10 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
 		public void ParseEntityPoint(Teigha.TD.OdDbEntity entity)
 		{
-			Teigha.TD.OdDbPoint teigaPoint = entity as Teigha.TD.OdDbPoint;
-			if (teigaPoint != null)
+			Teigha.TD.OdDbPoint teighaPoint = entity as Teigha.TD.OdDbPoint;
+			if (teighaPoint != null)
 			{
-				Teigha.Core.OdGePoint3d point = teigaPoint.position();
+				Teigha.Core.OdGePoint3d point = teighaPoint.position();
 				this.Log("Point " + (++this.pointcount).ToString() + ":" + point.ToString());
 
 				CadPoint obj = new CadPoint();
@@ -235,23 +228,22 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
 		public void ParseEntityLine(Teigha.TD.OdDbEntity entity)
 		{
-			Teigha.TD.OdDbLine teigaLine = entity as Teigha.TD.OdDbLine;
-			if (teigaLine != null)
+			Teigha.TD.OdDbLine teighaLine = entity as Teigha.TD.OdDbLine;
+			if (teighaLine != null)
 			{
-				Teigha.Core.OdGePoint3d teigaStartPoint = teigaLine.startPoint();
-				Teigha.Core.OdGePoint3d teigaEndPoint = teigaLine.endPoint();
-				string info = "Line " + (++this.linecount).ToString() + ": color(" + teigaLine.color().ToString() + ") lineWeight(" + teigaLine.lineWeight() + ") linetype(" + teigaLine.linetype() + ")" + teigaStartPoint.ToString() + " - " + teigaEndPoint.ToString();
-				this.Log(info);
+				Teigha.Core.OdGePoint3d teighaStartPoint = teighaLine.startPoint();
+				Teigha.Core.OdGePoint3d teighaEndPoint = teighaLine.endPoint();
+				this.Log("Line " + (++this.linecount).ToString() + ": color(" + teighaLine.color().ToString() + ") lineWeight(" + teighaLine.lineWeight() + ") linetype(" + teighaLine.linetype() + ")" + teighaStartPoint.ToString() + " - " + teighaEndPoint.ToString());
 				CadLine cadLine = new CadLine();
 				cadLine.Handle = entity.objectId().getHandle().ToUInt64();
 				cadLine.Layer = entity.layer();
 				cadLine.EntityType = "Line";
 				// The list order is start then end. For example, a line from (1,2) to (5,6) gives
 				// XList [1,5] and YList [2,6].
-				cadLine.XList.Add(teigaStartPoint.x);
-				cadLine.XList.Add(teigaEndPoint.x);
-				cadLine.YList.Add(teigaStartPoint.y);
-				cadLine.YList.Add(teigaEndPoint.y);
+				cadLine.XList.Add(teighaStartPoint.x);
+				cadLine.XList.Add(teighaEndPoint.x);
+				cadLine.YList.Add(teighaStartPoint.y);
+				cadLine.YList.Add(teighaEndPoint.y);
 
 				cadLine.ExtensionDictionary = this.DumpEntityExtensionDictionary(entity);
 				this.Log(cadLine.ExtensionDictionary);
@@ -263,24 +255,23 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
 		public void ParseEntityPolyline(Teigha.TD.OdDbEntity entity)
 		{
-			Teigha.TD.OdDbPolyline teigaPolyline = entity as Teigha.TD.OdDbPolyline;
-			if (teigaPolyline != null)
+			Teigha.TD.OdDbPolyline teighaPolyline = entity as Teigha.TD.OdDbPolyline;
+			if (teighaPolyline != null)
 			{
 				// polylinecount is the only counter here, and it is used just for the log line.
-				string info = "PolyLine " + (++this.polylinecount).ToString() + ": numVerts=" + teigaPolyline.numVerts();
-				this.Log(info);
+				this.Log("PolyLine " + (++this.polylinecount).ToString() + ": numVerts=" + teighaPolyline.numVerts());
 				CadLine cadLine = new CadLine();
 				cadLine.Handle = entity.objectId().getHandle().ToUInt64();
 				cadLine.Layer = entity.layer();
 				cadLine.EntityType = "Polyline";
 				// When numVerts is 0, the loop does not run. The polyline is still added, with
 				// empty coordinate lists.
-				for (uint i = 0; i < teigaPolyline.numVerts(); i++)
+				for (uint i = 0; i < teighaPolyline.numVerts(); i++)
 				{
-					Teigha.Core.OdGePoint3d teigaPoint = new Teigha.Core.OdGePoint3d();
-					teigaPolyline.getPointAt(i, teigaPoint);
-					cadLine.XList.Add(teigaPoint.x);
-					cadLine.YList.Add(teigaPoint.y);
+					Teigha.Core.OdGePoint3d teighaPoint = new Teigha.Core.OdGePoint3d();
+					teighaPolyline.getPointAt(i, teighaPoint);
+					cadLine.XList.Add(teighaPoint.x);
+					cadLine.YList.Add(teighaPoint.y);
 				}
 
 				cadLine.ExtensionDictionary = this.DumpEntityExtensionDictionary(entity);
@@ -291,15 +282,14 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
 		public void ParseEntityHatchPolygon(Teigha.TD.OdDbEntity entity)
 		{
-			Teigha.TD.OdDbHatch teigaHatch = entity as Teigha.TD.OdDbHatch;
-			if (teigaHatch != null)
+			Teigha.TD.OdDbHatch teighaHatch = entity as Teigha.TD.OdDbHatch;
+			if (teighaHatch != null)
 			{
 				// polygoncount is shared with solids, so hatch and solid log numbers interleave.
-				string info = "Hatch Polygon " + (++this.polygoncount).ToString() + ": lineCount=" + teigaHatch.numHatchLines().ToString();
-				this.Log(info);
+				this.Log("Hatch Polygon " + (++this.polygoncount).ToString() + ": lineCount=" + teighaHatch.numHatchLines().ToString());
 				// Hatches with no boundary loop are skipped completely and add nothing to
 				// PolygonList. Solid and pattern fills are read alike.
-				if (teigaHatch.numLoops() > 0)
+				if (teighaHatch.numLoops() > 0)
 				{
 					CadPolygon cadPolygon = new CadPolygon();
 					cadPolygon.Handle = entity.objectId().getHandle().ToUInt64();
@@ -309,7 +299,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 					// square loop gives 4 entries in XList and 4 in YList.
 					Teigha.Core.OdGePoint2dArray vertices = new Teigha.Core.OdGePoint2dArray();
 					Teigha.Core.OdGeDoubleArray bulges = new Teigha.Core.OdGeDoubleArray();
-					teigaHatch.getLoopAt(0, vertices, bulges);
+					teighaHatch.getLoopAt(0, vertices, bulges);
 					for (int i = 0; i < vertices.Count; i++)
 					{
 						cadPolygon.XList.Add(vertices[i].x);
@@ -325,13 +315,12 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
 		public void ParseEntitySolidPolygon(Teigha.TD.OdDbEntity entity)
 		{
-			Teigha.TD.OdDbSolid teigaSolid = entity as Teigha.TD.OdDbSolid;
-			if (teigaSolid != null)
+			Teigha.TD.OdDbSolid teighaSolid = entity as Teigha.TD.OdDbSolid;
+			if (teighaSolid != null)
 			{
-				string info = "Solid Polygon " + (++this.polygoncount).ToString();
-				this.Log(info);
+				this.Log("Solid Polygon " + (++this.polygoncount).ToString());
 				Teigha.Core.OdGePoint3dArray stretchList = new Teigha.Core.OdGePoint3dArray();
-				Teigha.Core.OdResult status = teigaSolid.getStretchPoints(stretchList);
+				Teigha.Core.OdResult status = teighaSolid.getStretchPoints(stretchList);
 				// Solids are skipped when the stretch points cannot be read or when none are
 				// returned.
 				if (status != Teigha.Core.OdResult.eInvalidInput && stretchList.Count > 0)
@@ -343,8 +332,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 					// The points are stored in the order getStretchPoints returns them.
 					for (int j = 0; j < stretchList.Count; j++)
 					{
-						Teigha.Core.OdGePoint3d point = new Teigha.Core.OdGePoint3d();
-						point = stretchList[j];
+						Teigha.Core.OdGePoint3d point = stretchList[j];
 						cadPolygon.XList.Add(point.x);
 						cadPolygon.YList.Add(point.y);
 					}
@@ -363,7 +351,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 			// further.
 			if (fieldDictionary != null && fieldDictionary.isValid())
 			{
-				Teigha.TD.OdDbObject test = fieldDictionary.openObject();
+				fieldDictionary.openObject();
 			}
 		}
 
@@ -381,7 +369,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 				Teigha.TD.OdDbMText mtext = attributeEntity.getMTextAttributeDefinition();
 				if (mtext != null)
 				{
-					int col = mtext.getColumnCount();
+					mtext.getColumnCount();
 				}
 			}
 		}
@@ -439,8 +427,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 							if (!string.IsNullOrEmpty(buf))
 							{
 								// Values are XML-escaped, so the fragment stays well formed.
-								var dictionary = "<R>" + System.Security.SecurityElement.Escape(buf) + "</R>";
-								recordname += dictionary;
+								recordname += "<R>" + System.Security.SecurityElement.Escape(buf) + "</R>";
 								hasValue = true;
 							}
 							xrecordIter.next();
@@ -545,7 +532,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 							this.Log("Entity Type " + entity.GetType().ToStandardString() + ": " + entity.objectId().getHandle().ToString() + " contains Attribute:" + value);
 							if (attrib.isMTextAttribute())
 							{
-								Teigha.TD.OdDbMText mtext = attrib.getMTextAttribute();
+								attrib.getMTextAttribute();
 							}
 
 						}
@@ -575,8 +562,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 				this.BlockReferencePointList.Add(cadPoint);
 
 				//Build Attribute
-				string attributesString = string.Empty;
-				attributesString += "<Attributes>";
+				string attributesString = "<Attributes>";
 				var hasAttributes = false;
 				// The attribute iterator result is used without a null check, unlike in
 				// DumpEntityBlockReferenceAttribute.
@@ -587,21 +573,20 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 					Teigha.TD.OdDbAttribute attrib = attribIter.entity() as Teigha.TD.OdDbAttribute;
 					if (attrib != null)
 					{
-						long a = attrib.fieldLength();
+						attrib.fieldLength();
 						string value = attrib.textString();
 						// Attributes with empty text are left out of the fragment.
 						if (!string.IsNullOrEmpty(value))
 						{
 							hasAttributes = true;
 
-							string attributeString = "<Attribute>" + System.Security.SecurityElement.Escape(value) + "</Attribute>";
-							attributesString += attributeString;
+							attributesString += "<Attribute>" + System.Security.SecurityElement.Escape(value) + "</Attribute>";
 
 						}
 
 						if (attrib.isMTextAttribute())
 						{
-							Teigha.TD.OdDbMText mtext = attrib.getMTextAttribute();
+							attrib.getMTextAttribute();
 						}
 					}
 					attribIter.step();
