@@ -30,19 +30,19 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         /// </summary>
         static CadRepository()
         {
-            string PATH = Environment.SystemDirectory + "\\Map Suite 8.0\\CadX64";
+            string cadLibraryFolder = Environment.SystemDirectory + "\\Map Suite 8.0\\CadX64";
             string envValue = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Process);
             if (string.IsNullOrEmpty(envValue))
             {
-                Environment.SetEnvironmentVariable("PATH", PATH, EnvironmentVariableTarget.Process);
+                Environment.SetEnvironmentVariable("PATH", cadLibraryFolder, EnvironmentVariableTarget.Process);
             }
             else
             {
                 // Appends the folder only if it is not already a PATH entry, so repeated loads
                 // never grow PATH.
-                if (!envValue.Split(';').Contains(PATH))
+                if (!envValue.Split(';').Contains(cadLibraryFolder))
                 {
-                    Environment.SetEnvironmentVariable("PATH", envValue + ";" + PATH, EnvironmentVariableTarget.Process);
+                    Environment.SetEnvironmentVariable("PATH", envValue + ";" + cadLibraryFolder, EnvironmentVariableTarget.Process);
                 }
             }
         }
@@ -226,48 +226,48 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
                 // The i-th "{" is paired with the i-th "}", so nested or unbalanced braces give
                 // wrong spans or an index error, which the catch below only logs.
-                List<int> kuohao1Index = new List<int>();
-                List<int> kuohao2Index = new List<int>();
+                List<int> openBraceIndex = new List<int>();
+                List<int> closeBraceIndex = new List<int>();
                 XmlNode childNode = doc.ChildNodes[0].ChildNodes[0];
                 for (int i = 0; i < childNode.ChildNodes.Count; i++)
                 {
                     var v = childNode.ChildNodes[i];
                     if (v.InnerText == "{")
                     {
-                        kuohao1Index.Add(i);
+                        openBraceIndex.Add(i);
                     }
 
                     if (v.InnerText == "}")
                     {
-                        kuohao2Index.Add(i);
+                        closeBraceIndex.Add(i);
                     }
                 }
                 #endregion
 
-                if (kuohao1Index.Count == 0)
+                if (openBraceIndex.Count == 0)
                 {
                     return;
                 }
 
-                for (int i = 0; i < kuohao1Index.Count; i++)
+                for (int i = 0; i < openBraceIndex.Count; i++)
                 {
                     // A "{" at position 0 has no title node, so this throws and every later group
                     // is skipped.
-                    XmlNode node = childNode.ChildNodes[kuohao1Index[i] - 1];
+                    XmlNode node = childNode.ChildNodes[openBraceIndex[i] - 1];
                     string columntitle = node.InnerText;
-                    int num = kuohao2Index[i] - kuohao1Index[i] - 1;
-                    if (num == 0)
+                    int valueCount = closeBraceIndex[i] - openBraceIndex[i] - 1;
+                    if (valueCount == 0)
                     {
                         continue;
                     }
-                    else if (num == 1)
+                    else if (valueCount == 1)
                     {
                         LANNOLOR.Services.GIS.Attribute fcAttribute = new LANNOLOR.Services.GIS.Attribute(columntitle, typeof(string), 0);
                         featureCollection.Attributes.Add(fcAttribute);
                     }
                     else
                     {
-                        for (int j = 0; j < kuohao2Index[i] - kuohao1Index[i] - 1; j++)
+                        for (int j = 0; j < valueCount; j++)
                         {
                             string columnname = columntitle + "_" + (j + 1).ToString();
                             LANNOLOR.Services.GIS.Attribute fcAttribute = new LANNOLOR.Services.GIS.Attribute(columnname, typeof(string), 0);
@@ -304,50 +304,50 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                     return;
                 }
 
-                List<int> kuohao1Index = new List<int>();
-                List<int> kuohao2Index = new List<int>();
+                List<int> openBraceIndex = new List<int>();
+                List<int> closeBraceIndex = new List<int>();
                 XmlNode childNode = doc.ChildNodes[0].ChildNodes[0];
                 for (int i = 0; i < childNode.ChildNodes.Count; i++)
                 {
                     var v = childNode.ChildNodes[i];
                     if (v.InnerText == "{")
                     {
-                        kuohao1Index.Add(i);
+                        openBraceIndex.Add(i);
                     }
 
                     if (v.InnerText == "}")
                     {
-                        kuohao2Index.Add(i);
+                        closeBraceIndex.Add(i);
                     }
                 }
                 #endregion
 
-                if (kuohao1Index.Count == 0)
+                if (openBraceIndex.Count == 0)
                 {
                     return;
                 }
 
-                for (int i = 0; i < kuohao1Index.Count; i++)
+                for (int i = 0; i < openBraceIndex.Count; i++)
                 {
-                    XmlNode node = childNode.ChildNodes[kuohao1Index[i] - 1];
+                    XmlNode node = childNode.ChildNodes[openBraceIndex[i] - 1];
                     string columntitle = node.InnerText;
-                    int num = kuohao2Index[i] - kuohao1Index[i] - 1;
-                    if (num == 0)
+                    int valueCount = closeBraceIndex[i] - openBraceIndex[i] - 1;
+                    if (valueCount == 0)
                     {
                         continue;
                     }
-                    else if (num == 1)
+                    else if (valueCount == 1)
                     {
                         // Dictionary.Add throws on a duplicate title; the catch then stops all
                         // remaining groups.
-                        attributeValues.Add(columntitle, childNode.ChildNodes[kuohao1Index[i] + 1].InnerText);
+                        attributeValues.Add(columntitle, childNode.ChildNodes[openBraceIndex[i] + 1].InnerText);
                     }
                     else
                     {
-                        for (int j = 0; j < kuohao2Index[i] - kuohao1Index[i] - 1; j++)
+                        for (int j = 0; j < valueCount; j++)
                         {
                             string columnname = columntitle + "_" + (j + 1).ToString();
-                            string columnvalue = childNode.ChildNodes[kuohao1Index[i] + j + 1].InnerText;
+                            string columnvalue = childNode.ChildNodes[openBraceIndex[i] + j + 1].InnerText;
                             attributeValues.Add(columnname, columnvalue);
                         }
                     }
@@ -371,7 +371,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             }
             try
             {
-                #region [ parse xdata ]
+                #region [ parse extension dictionary ]
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(extensionDictionary);
@@ -423,7 +423,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
 
             try
             {
-                #region [ parse xdata ]
+                #region [ parse extension dictionary ]
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(extensionDictionary);
@@ -496,8 +496,8 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         {
             try
             {
-                ((Dictionary<string, object>)feature.AttributeValues).Add("ID", Handle);
-                ((Dictionary<string, object>)feature.AttributeValues).Add("LAYER", IdName);
+                feature.AttributeValues.Add("ID", Handle);
+                feature.AttributeValues.Add("LAYER", IdName);
                 if (!string.IsNullOrEmpty(XData))
                 {
                     AddXdataAttributeValue((Dictionary<string, object>)feature.AttributeValues, XData);
@@ -528,7 +528,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                 #region [ point ]
                 if (_CadDirect.PointList != null && _CadDirect.PointList.Count > 0)
                 {
-                    #region [ Create fearuresCollection ]
+                    #region [ Create featureCollection ]
                     features = null;
                     foreach (var v in _CadDirect.PointList)
                     {
@@ -560,7 +560,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                 #region [ line ]
                 if (_CadDirect.LineList != null && _CadDirect.LineList.Count > 0)
                 {
-                    #region [ Create fearuresCollection ]
+                    #region [ Create featureCollection ]
                     features = null;
                     foreach (var v in _CadDirect.LineList)
                     {
@@ -578,7 +578,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                             // throws out of GetGisFeatures, and readFile then fails.
                             for (int i = 0; i < v.XList.Count; i++)
                             {
-                                ((List<Position>)geom.Coordinates).Add(new Position(v.XList[i], v.YList[i], 0));
+                                geom.Coordinates.Add(new Position(v.XList[i], v.YList[i], 0));
                             }
                             feature = new Feature(geom);
                             AddColumnValue(feature, v.Handle, id, v.XData, v.ExtensionDictionary); // Add field value
@@ -597,7 +597,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                 #region [ Polyline ]
                 if (_CadDirect.PolyLineList != null && _CadDirect.PolyLineList.Count > 0)
                 {
-                    #region [ Create fearuresCollection ]
+                    #region [ Create featureCollection ]
                     features = null;
                     foreach (var v in _CadDirect.PolyLineList)
                     {
@@ -613,7 +613,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                             LineString geom = new LineString();
                             for (int i = 0; i < v.XList.Count; i++)
                             {
-                                ((List<Position>)geom.Coordinates).Add(new Position(v.XList[i], v.YList[i], 0));
+                                geom.Coordinates.Add(new Position(v.XList[i], v.YList[i], 0));
                             }
                             feature = new Feature(geom);
                             AddColumnValue(feature, v.Handle, id, v.XData, v.ExtensionDictionary); // Add field value
@@ -632,7 +632,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                 #region [ polygon ]
                 if (_CadDirect.PolygonList != null && _CadDirect.PolygonList.Count > 0)
                 {
-                    #region [ Create fearuresCollection ]
+                    #region [ Create featureCollection ]
                     features = null;
                     foreach (var v in _CadDirect.PolygonList)
                     {
@@ -653,7 +653,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                             {
                                 points.Add(new Position(v.XList[i], v.YList[i], 0));
                             }
-                            ((List<List<Position>>)geom.Coordinates).Add(points);
+                            geom.Coordinates.Add(points);
                             feature = new Feature(geom);
                             AddColumnValue(feature, v.Handle, id, v.XData, v.ExtensionDictionary); // Add field value
                             features.Features.Add(feature);
