@@ -114,8 +114,8 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                 // fails this check too.
                 shapeFeatureSrc.GetAllFeatures(ReturningColumnsType.AllColumns);
                 shapeFeatureSrc.Close();
-                var shapeFile_AttributeNames = columns.ToList();
-                return shapeFile_AttributeNames.Exists(x => x.ColumnName == name);
+                var attributeColumns = columns.ToList();
+                return attributeColumns.Exists(x => x.ColumnName == name);
             }
             catch (Exception ex)
             {
@@ -228,17 +228,17 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             Byte ldid = 0;
             if (File.Exists(dbfFilePath))
             {
-                using (FileStream fileStrem = new FileStream(dbfFilePath, FileMode.Open, FileAccess.Read))
+                using (FileStream fileStream = new FileStream(dbfFilePath, FileMode.Open, FileAccess.Read))
                 {
                     byte[] dbfHeader = new byte[32];
-                    fileStrem.Seek(0, SeekOrigin.Begin);
+                    fileStream.Seek(0, SeekOrigin.Begin);
                     // A file shorter than 32 bytes leaves the rest of the buffer zero, giving an
                     // id of 0.
-                    fileStrem.Read(dbfHeader, 0, 32);
+                    fileStream.Read(dbfHeader, 0, 32);
                     if (dbfHeader[0] != 0x3)
                         throw new NotSupportedException("Unsupported DBF Type");
                     ldid = dbfHeader[29];
-                    fileStrem.Close();
+                    fileStream.Close();
                 }
             }
             return ldid;
@@ -321,7 +321,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         {
             // If neither side file yields an encoding, the system default ANSI encoding is used.
             Encoding encoding = Encoding.Default;
-            var addedDefaultEncodng = false;
+            var encodingFromCodePageFile = false;
             if (!string.IsNullOrEmpty(shapeFilePath))
             {
                 try
@@ -336,26 +336,26 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                             if (Int32.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out codepage))
                             {
                                 encoding = Encoding.GetEncoding(codepage);
-                                addedDefaultEncodng = true;
+                                encodingFromCodePageFile = true;
                             }
                             else if (String.Compare(str, Encoding.UTF8.BodyName, true, CultureInfo.InvariantCulture) == 0)
                             {
                                 encoding = Encoding.UTF8;
-                                addedDefaultEncodng = true;
+                                encodingFromCodePageFile = true;
                             }
                         }
                     }
                 }
                 catch
                 {
-                    addedDefaultEncodng = false;
+                    encodingFromCodePageFile = false;
                 }
             }
 
             // Fallback to the DBF language driver byte happens when there is no .cpg, the .cpg
             // text is neither a number nor "utf-8" in any case, or reading or resolving the code
             // page threw.
-            if (!addedDefaultEncodng)
+            if (!encodingFromCodePageFile)
             {
                 var dbaseFileName = Path.ChangeExtension(shapeFilePath, ".dbf");
                 if (File.Exists(dbaseFileName))
@@ -365,7 +365,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                     {
                         // Driver id 0x57 (87) maps to the system ANSI code page instead of a
                         // registry lookup.
-                        case (Byte)0x57: //87
+                        case 0x57: //87
                             encoding = Encoding.Default;
                             break;
                         default:
