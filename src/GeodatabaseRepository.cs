@@ -32,7 +32,6 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             {
                 throw new ArgumentException("Geodatabase path is not valid");
             }
-            _gdbFilePath = gdbFilePath;
         }
 
         private bool _IsGeoFilePathValid(string filePath)
@@ -122,9 +121,9 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         /// </summary>
         private WellKnownType _FeatureWellKnownType(Feature feature)
         {
-            string featureWkt = feature.Geometry.Type;
+            string geometryType = feature.Geometry.Type;
             WellKnownType knownType;
-            switch (featureWkt)
+            switch (geometryType)
             {
                 case "Point":
                     knownType = WellKnownType.Point;
@@ -176,7 +175,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             throw new Exception("Not supported gis attribute type.");
         }
 
-        private FeatureCollection<string> _BuildFeatureCollections(string tableName, IEnumerable<QueryCondition> filter = null)
+        private FeatureCollection<string> _BuildFeatureCollection(string tableName, IEnumerable<QueryCondition> filter = null)
         {
             FeatureCollection<string> featureCollection = new FeatureCollection<string>(tableName, tableName, null);
             var tableSrc = new FileGeoDatabaseFeatureSource(_gdbFilePath, tableName);
@@ -243,7 +242,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             var tableNames = FileGeoDatabaseFeatureSource.GetTableNames(_gdbFilePath);
             foreach (var tableName in tableNames)
             {
-                entity.FeatureCollections.Add(_BuildFeatureCollections(tableName));
+                entity.FeatureCollections.Add(_BuildFeatureCollection(tableName));
                 entity.TableNames.Add(tableName);
             }
             return entity.ToMaybe(); 
@@ -258,7 +257,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             var tableNames = FileGeoDatabaseFeatureSource.GetTableNames(_gdbFilePath);
             foreach (var tableName in tableNames)
             {
-                entity.FeatureCollections.Add(_BuildFeatureCollections(tableName));
+                entity.FeatureCollections.Add(_BuildFeatureCollection(tableName));
                 entity.TableNames.Add(tableName);
             }
             return new List<GeodatabaseEntity> { entity };
